@@ -10,7 +10,7 @@ using Shared.Communication.Rpc;
 using Shared.Debug;
 using Shared.Service.Interfaces;
 using Shared.Ssl;
-using Shared.Utility;
+using Json = Shared.Utility.Json;
 using Shared.Vpn;
 
 namespace Shared.Client.Logic.Components.VpnDriver;

@@ -1,0 +1,5 @@
+using System;
+
+namespace Shared.Base.Exceptions;
+
+public class OperationFailedException(string message) : Exception(message);

@@ -1,0 +1,7 @@
+namespace Shared.Base.Types;
+
+public enum LogicStatus
+{
+    Working,
+    Idle
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.Controller.Contracts;
+
+public class DeviceScriptFileContract
+{
+    public string Name { get; set; }
+    public string Content { get; set; }
+}

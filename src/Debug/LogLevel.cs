@@ -1,0 +1,10 @@
+namespace Shared.Debug;
+
+public enum LogLevel
+{
+    Trace,
+    Debug,
+    Info,
+    Warn,
+    Error
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Tokens;
+
+public class ClaimsToken
+{
+    public string Token { get; set; }
+}

@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
+
+public record PushOtp(bool SendPassword, int Timeout) : IOtpSeed;

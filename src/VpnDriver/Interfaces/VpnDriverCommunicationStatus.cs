@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.VpnDriver.Interfaces;
+
+public enum VpnDriverCommunicationStatus
+{
+    Connected,
+    Disconnected
+}
