@@ -53,6 +53,9 @@ public sealed class ControllerStub : IDisposable
 
     public ConcurrentDictionary<string, byte[]> Logs { get; } = new();
 
+    /// <summary>The requests received, as "METHOD path", in order.</summary>
+    public ConcurrentQueue<string> Requests { get; } = new();
+
     public string Url { get; }
 
     private readonly HttpListener                          _listener = new();
@@ -107,6 +110,7 @@ public sealed class ControllerStub : IDisposable
     private void Handle(HttpListenerContext context)
     {
         var request = context.Request;
+        Requests.Enqueue($"{request.HttpMethod} {request.Url?.AbsolutePath}");
         object answer;
         try
         {
