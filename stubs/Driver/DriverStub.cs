@@ -53,10 +53,11 @@ public sealed class DriverStub : IDisposable
                                                  PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             await pipe.WaitForConnectionAsync();
             var formatter = new SystemTextJsonFormatter { JsonSerializerOptions = new(JsonSerializerDefaults.Web) };
+            _sites = [];
+            // The newest connection is the client's; an older one ends by itself.
             _rpc = new JsonRpc(new NewLineDelimitedMessageHandler(pipe, pipe, formatter), this);
             _rpc.StartListening();
-            await _rpc.Completion.ContinueWith(_ => pipe.Dispose());
-            _sites = [];
+            _ = _rpc.Completion.ContinueWith(_ => pipe.Dispose());
         }
     }
 
