@@ -57,6 +57,7 @@ public static class TokenParser
         }
 
         Base64Url.DecodeFromChars(parts[0]);
+        Base64Url.DecodeFromChars(parts[2]);
         try
         {
             return JsonSerializer.Deserialize<T>(Base64Url.DecodeFromChars(parts[1]), Options)

@@ -1,8 +1,10 @@
 using System;
+using System.Buffers.Text;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading.Tasks;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller;
@@ -11,6 +13,7 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Tokens;
+using Shared.Client.Tokens.Contracts;
 using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Http.Exceptions;
 using Stubs.Controller;
@@ -61,6 +64,21 @@ public sealed class ControllerFetcherTests : IDisposable
         Assert.Equal(["notify"], data.OnDemandClaims.Select(claim => claim.Command));
         Assert.Empty(data.DeviceScriptChecksums);
         Assert.Equal(30, data.InactivityTimeoutMinutes);
+    }
+
+    [Fact]
+    public void AJwtParsesOnlyWhenItsSignatureVerifiesWithTheKey()
+    {
+        using var key = RSA.Create(2048);
+        using var otherKey = RSA.Create(2048);
+        var signed = $"{Base64Url.EncodeToString("{\"alg\":\"RS256\"}"u8)}.{Base64Url.EncodeToString("{\"exp\":4102444800,\"names\":[\"vpn.test\"]}"u8)}";
+        var jwt = $"{signed}.{Base64Url.EncodeToString(key.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))}";
+
+        var contract = TokenParser.ParseJwt<VerifiedDnsNamesContract>(jwt, key.ExportSubjectPublicKeyInfoPem());
+        Assert.Equal(["vpn.test"], contract.Names);
+        Assert.Equal(new DateTime(2100, 1, 1, 0, 0, 0, DateTimeKind.Utc), contract.Expiration);
+        Assert.Throws<CryptographicException>(() => TokenParser.ParseJwt<VerifiedDnsNamesContract>(jwt, otherKey.ExportSubjectPublicKeyInfoPem()));
+        Assert.Throws<FormatException>(() => TokenParser.ParseJwt<VerifiedDnsNamesContract>(signed, key.ExportSubjectPublicKeyInfoPem()));
     }
 
     [Fact]
@@ -183,7 +201,7 @@ public sealed class ControllerFetcherTests : IDisposable
         var path = Path.GetTempFileName();
         File.WriteAllText(path, "log line");
         await _fetcher.UploadLogsAsync(SignIn(), path, "upload-1", "127.0.0.1");
-        Assert.Equal("log line", System.Text.Encoding.UTF8.GetString(_controller.Logs["upload-1"]));
+        Assert.Equal("log line", Encoding.UTF8.GetString(_controller.Logs["upload-1"]));
         File.Delete(path);
     }
 
