@@ -116,10 +116,10 @@ public sealed class ControllerStub : IDisposable
         {
             answer = Route(request);
         }
-        catch (Refused refused)
+        catch (Exception ex)
         {
-            context.Response.StatusCode = refused.Status;
-            answer = new { message = refused.Message };
+            context.Response.StatusCode = (ex as Refused)?.Status ?? 400;
+            answer = new { message = ex.Message };
         }
 
         Console.WriteLine($"{request.HttpMethod} {request.Url?.PathAndQuery}: {context.Response.StatusCode}");

@@ -76,6 +76,7 @@ public sealed class DriverStub : IDisposable
         Received($"deploy {string.Join(",", sites.Select(s => s.Id))}");
         if (sites.Any(s => s.AllocatedIpv4 == null))
         {
+            // 2 is the library's VpnErrorCode.InvalidSiteConfig.
             throw new LocalRpcException("A site has no allocated IPv4.") { ErrorCode = 2 };
         }
 

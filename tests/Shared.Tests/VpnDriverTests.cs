@@ -144,6 +144,8 @@ public sealed class VpnDriverTests : IDisposable
 
         _certificates.CertificationForceUpdate = CertificationForceUpdate.NextCaCert;
         _stub.RaiseError((int)VpnErrorCode.ClientCertificateExpired, "expired");
+        Thread.Sleep(300);
+        Assert.Equal(CertificationForceUpdate.NextCaCert, _certificates.CertificationForceUpdate);
         _provider.Suspended = true;
         _certificates.CertificationForceUpdate = CertificationForceUpdate.None;
         _stub.RaiseError((int)VpnErrorCode.BadClientCertificate, "bad certificate");
