@@ -43,7 +43,7 @@ public static class TokenParser
         if (!rsa.VerifyData(Encoding.ASCII.GetBytes($"{parts[0]}.{parts[1]}"), Base64Url.DecodeFromChars(parts[2]),
                             HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
         {
-            throw new CryptographicException("The JWT signature does not verify.");
+            throw new CryptographicException("The JWT signature does not verify");
         }
 
         return payload;
