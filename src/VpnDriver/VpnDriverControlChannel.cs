@@ -134,7 +134,10 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
 
     public void Dispose()
     {
-        
+        _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+        _vpnDriverCommunication.OnControlChannelErrorReceived   -= Disconnect;
+        _vpnDriverCommunication.OnConnectionChanged             -= ConnectionChanged;
+
         try
         {
             // Cancelling first makes blocked readers report a lost connection instead of a closed

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared.Base.Types;
@@ -221,5 +222,17 @@ public sealed class VpnDriverTests : IDisposable
 
         _stub.DropConnection();
         await Assert.ThrowsAsync<IOException>(() => otherRead);
+
+        var disposed = DisposedChannel();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.False(disposed.IsAlive);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private WeakReference DisposedChannel()
+    {
+        using var channel = new VpnDriverControlChannel(_driver, "site-a");
+        return new WeakReference(channel);
     }
 }
