@@ -117,7 +117,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             try
             {
-                return (TOut) fetcher.Fetch<TOut, TIn>(location, data, header, extraTimeout);
+                return fetcher.Fetch<TOut, TIn>(location, data, header, extraTimeout);
             }
             catch (Shared.Http.Exceptions.HttpNotAcceptableException httpEx)
             {
