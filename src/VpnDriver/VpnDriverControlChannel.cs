@@ -111,11 +111,11 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
                 return; // No flush, nothing to do.
             }
 
-            string only = _sendBuffer;
+            string buffered = _sendBuffer;
             // The buffer is cleared before parsing, so text that fails to parse is not kept for
             // the next call.
             _sendBuffer = "";
-            JsonDocument doc = JsonDocument.Parse(only);
+            JsonDocument doc = JsonDocument.Parse(buffered);
 
             VpnDriverControlChannelMessageContract forward = new()
             {
